@@ -50,10 +50,12 @@ namespace System.Management.Automation
                 while ((line = process.StandardOutput.ReadLine()) != null)
                     output.Add(new PSObject(line));
                 process.WaitForExit();
-                if (process.ExitCode != 0 && error.Result.StartsWith("CommandNotFoundException: "))
-                    throw new CommandNotFoundException(error.Result);
                 if (process.ExitCode != 0)
+                {
+                    if (error.Result.StartsWith("CommandNotFoundException: "))
+                        throw new CommandNotFoundException(error.Result);
                     throw new Exception(error.Result);
+                }
             }
             return output;
         }
