@@ -1,5 +1,5 @@
 #!/bin/bash
-# Builds ClusPowerShell, then runs it under mono once for each job, checking exit code and output.
+# Builds, then runs each job under mono.
 cd "$(dirname "$0")"
 [ -x .tools/pwsh ] || dotnet tool install PowerShell --version 7.6.10 --tool-path .tools
 dotnet build src || exit 1
@@ -22,11 +22,11 @@ check() {
     fi
 }
 
-check 0 $'one\ntwo\n5' $run '"one"; ""; "two"; 2 + 3'
-check 0 "NODE=$(uname -n)" $run 'Get-ClusterNode | ForEach-Object { "NODE=" + $_ }'
+check 0 $'one\n'"$(uname -n)" $run '"one"; ""; Get-ClusterNode'
 check 1 "*administrator*" setpriv --reuid=65534 --regid=65534 --clear-groups $run '"loaded"'
 check 2 "Usage:*" $run
 check 3 "*not found*" $run '$ErrorActionPreference = "Stop"; Get-ClusterResource'
+check 3 "one*not found*" $run '"one"; Get-ClusterResource'
 check 99 "*boom*" $run 'throw "boom"'
 
 echo "$passed passed, $failed failed"

@@ -57,6 +57,9 @@ namespace OH
                             if (outputItem.ToString().Length > 0)
                                 Console.WriteLine(outputItem);
                         }
+
+                        if (pShell.Streams.Error.Count > 0)
+                            throw pShell.Streams.Error[0].Exception;
                     }
                 }
             }

@@ -1,5 +1,4 @@
-// Stand-in for Windows PowerShell's System.Management.Automation, which does not exist for Mono:
-// only the members that ClusPowerShell calls. Invoke hands the script to PowerShell 7, pwsh on PATH.
+// Stand-in for Windows PowerShell's System.Management.Automation, absent under Mono: hands each script to pwsh.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
@@ -20,23 +19,26 @@ namespace System.Management.Automation
         public CommandNotFoundException(string message) : base(message) { }
     }
 
+    public class ErrorRecord { public Exception Exception { get; set; } }
+
+    public class PSDataStreams { public readonly Collection<ErrorRecord> Error = new Collection<ErrorRecord>(); }
+
     public class PowerShell : IDisposable
     {
         private string script;
         public Runspace Runspace { get; set; }
+        public PSDataStreams Streams { get; } = new PSDataStreams();
         public static PowerShell Create() { return new PowerShell(); }
         public void AddScript(string script) { this.script = script; }
         public void Dispose() { }
 
-        // A terminating error ends pwsh with exit code 1 and "TypeName: message" on standard error.
+        // Errors come as "TypeName: message" and a NUL; a terminating one exits pwsh with 1.
         public Collection<PSObject> Invoke()
         {
-            string imports = "";
-            foreach (string module in Runspace.Modules)
-                imports += "Import-Module '" + module + "' -ErrorAction Ignore; ";
-            ProcessStartInfo info = new ProcessStartInfo("pwsh", "-NoProfile -NonInteractive -Command \"" + imports +
-                "try { [PowerShell]::Create('CurrentRunspace').AddScript($env:PS_SCRIPT).Invoke() | ForEach-Object { $_.ToString() } } " +
-                "catch { $e = $_.Exception.InnerException; [Console]::Error.Write($e.GetType().Name + ': ' + $e.Message); exit 1 }\"");
+            ProcessStartInfo info = new ProcessStartInfo("pwsh", "-NoProfile -NonInteractive -Command \"Import-Module " +
+                string.Join(", ", Runspace.Modules) + " -ErrorAction Ignore; " +
+                "try { $p = [PowerShell]::Create('CurrentRunspace'); $p.AddScript($env:PS_SCRIPT, $true).Invoke() | ForEach-Object ToString; $e = $p.Streams.Error.Exception } " +
+                "catch { $e = $_.Exception.InnerException; $c = 1 } foreach ($x in $e) { [Console]::Error.Write($x.GetType().Name + ': ' + $x.Message + [char]0) } exit $c\"");
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
             info.RedirectStandardError = true;
@@ -50,12 +52,10 @@ namespace System.Management.Automation
                 while ((line = process.StandardOutput.ReadLine()) != null)
                     output.Add(new PSObject(line));
                 process.WaitForExit();
+                foreach (string text in error.Result.Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries))
+                    Streams.Error.Add(new ErrorRecord { Exception = text.StartsWith("CommandNotFoundException: ") ? new CommandNotFoundException(text) : new Exception(text) });
                 if (process.ExitCode != 0)
-                {
-                    if (error.Result.StartsWith("CommandNotFoundException: "))
-                        throw new CommandNotFoundException(error.Result);
-                    throw new Exception(error.Result);
-                }
+                    throw Streams.Error[0].Exception;
             }
             return output;
         }
@@ -76,7 +76,6 @@ namespace System.Management.Automation.Runspaces
         public static Runspace CreateRunspace(InitialSessionState initial) { return new Runspace { Modules = initial.Modules }; }
     }
 
-    // pwsh starts anew at each Invoke, so nothing stays open.
     public class Runspace : IDisposable
     {
         internal List<string> Modules;
