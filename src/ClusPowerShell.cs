@@ -90,8 +90,8 @@ namespace OH
                 // The principal policy must be set before Thread.CurrentPrincipal is read,
                 // otherwise the cast to WindowsPrincipal can fail.
                 AppDomain.CurrentDomain.SetPrincipalPolicy(PrincipalPolicy.WindowsPrincipal);
-                WindowsPrincipal pricipal = (WindowsPrincipal)Thread.CurrentPrincipal;
-                boolReturn = pricipal.IsInRole(WindowsBuiltInRole.Administrator);
+                WindowsPrincipal principal = (WindowsPrincipal)Thread.CurrentPrincipal;
+                boolReturn = principal.IsInRole(WindowsBuiltInRole.Administrator);
             }
             catch (Exception ex)
             {
