@@ -46,7 +46,7 @@ namespace OH
                         // Environment.GetCommandLineArgs puts the executable path at index 0, so
                         // the script is at index 1; with no argument this throws
                         // IndexOutOfRangeException, which becomes exit code 2.
-                        pShell.AddScript(csCommandArgs[1].ToString());
+                        pShell.AddScript(csCommandArgs[1]);
 
                         Collection<PSObject> PSOutput = pShell.Invoke();
 
